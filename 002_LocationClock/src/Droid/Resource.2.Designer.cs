@@ -1,0 +1,26 @@
+#pragma warning disable 1591
+
+namespace LocationClock.Droid {
+	
+	
+	/// <summary>
+	///  Fake class definition that is replaced in the final APK with real IDs for 
+	///  all resources in the application.
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
+	public partial class Resource
+	{
+		public partial class Style
+		{
+			static Style()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Style()
+			{
+			}
+		}
+	}
+}
+#pragma warning restore 1591

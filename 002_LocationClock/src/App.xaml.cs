@@ -6,7 +6,6 @@ using System.IO;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using LocationClock.Services;
 using LocationClock.Views;
 
 using PCLCrypto;

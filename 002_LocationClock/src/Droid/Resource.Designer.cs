@@ -10,6 +10,17 @@ namespace LocationClock.Droid
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 		}
 
+		public partial class Style
+		{
+			static Style()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Style()
+			{
+			}
+		}
 	}
 }
 #pragma warning restore 1591

@@ -1,7 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using LocationClock.Classes;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

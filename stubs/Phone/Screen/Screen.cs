@@ -54,6 +54,20 @@ namespace Phone
             return true;
         }
 
+        /// <summary>Prints the screen, then takes typed lines from the console until quit.</summary>
+        public void RunConsole()
+        {
+            Show();
+            string szLine;
+            do
+            {
+                szLine = Console.ReadLine() ?? "quit";
+                if (Console.IsInputRedirected)
+                    Out.WriteLine("> " + szLine);
+            }
+            while (Run(szLine));
+        }
+
         void Find<T>(string szName, Action<T> act) where T : class
         {
             T control = Top().GetType().GetField(szName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(Top()) as T;

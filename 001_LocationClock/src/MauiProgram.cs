@@ -1,0 +1,16 @@
+using Camera.MAUI;
+
+namespace LocationClock
+{
+    public static class MauiProgram
+    {
+        public static MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder
+                .UseMauiApp<App>()
+                .UseMauiCameraView();
+            return builder.Build();
+        }
+    }
+}

@@ -117,7 +117,7 @@ namespace Maui.Tests
             Assert.Contains("cbMethod: QR Code", OpenSettings("1234"));
 
             // From then on 1.40 keeps its own Preferences: a later 1.37 store is not read.
-            WriteLegacyStore(new Dictionary<string, object> { ["IPAddress"] = "10.0.0.1:80", ["Name"] = "Newer Co" });
+            WriteLegacyStore(new Dictionary<string, object> { ["IPAddress"] = "127.0.0.1:1", ["Name"] = "Newer Co" });
             Assert.Contains("lblCompany: Old Co", Start());
         }
 

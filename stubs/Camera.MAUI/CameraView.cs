@@ -9,7 +9,6 @@ namespace Camera.MAUI
 
     public class CameraInfo
     {
-        public string Name { get; set; }
     }
 
     public delegate void BarcodeResultHandler(object sender, BarcodeEventArgs args);
@@ -25,7 +24,7 @@ namespace Camera.MAUI
 
         public CameraView()
         {
-            Cameras.Add(new CameraInfo { Name = "Back Camera" });
+            Cameras.Add(new CameraInfo());
             // Raised later through the dispatcher, as on a phone, so the page's handlers are
             // attached by then.
             Dispatcher.Dispatch(() => CamerasLoaded?.Invoke(this, EventArgs.Empty));

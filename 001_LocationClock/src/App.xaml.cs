@@ -291,7 +291,7 @@ namespace LocationClock
                     using (CryptoStream csInput = new CryptoStream(msInput, dec, CryptoStreamMode.Read))
                     {
                         output = new byte[Input.Length];
-                        int readBytes = csInput.Read(output, 0, output.Length);
+                        int readBytes = csInput.ReadAtLeast(output, output.Length, false);
 
                         output = output.Take(readBytes).ToArray();
                     }

@@ -20,16 +20,16 @@ namespace Forms.Tests
         public readonly StringWriter Out = new StringWriter();
         public Screen Screen;
 
-        static int StartServer(int nPort)
+        static int StartServer(int nPort, string szKey = Key)
         {
-            s_server = new GpsServer(nPort, Key, Path.Combine(AppContext.BaseDirectory, "customers.txt"), Record);
+            s_server = new GpsServer(nPort, szKey, Path.Combine(AppContext.BaseDirectory, "customers.txt"), Record);
             s_server.Start();
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + s_server.Port);
             return s_server.Port;
         }
 
         public static void StopServer() => s_server.Stop();
-        public static void RestartServer() => StartServer(s_nPort);
+        public static void RestartServer(string szKey = Key) => StartServer(s_nPort, szKey);
 
         /// <summary>A phone with a fresh data folder, or the given one.</summary>
         public Phone37(string szData = null)

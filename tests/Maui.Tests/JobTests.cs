@@ -33,9 +33,9 @@ namespace Maui.Tests
         Screen m_screen;
         StringWriter m_out;
 
-        static GpsServer StartServer(int port)
+        static GpsServer StartServer(int port, string szKey = Key)
         {
-            GpsServer server = new GpsServer(port, Key, Path.Combine(AppContext.BaseDirectory, "customers.txt"), s_record);
+            GpsServer server = new GpsServer(port, szKey, Path.Combine(AppContext.BaseDirectory, "customers.txt"), s_record);
             server.Start();
             // Every request of the app goes through this proxy setting, read on the first request.
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + server.Port);
@@ -152,6 +152,24 @@ namespace Maui.Tests
             Assert.Contains("wandID=WAND-0042 buttonID=42 direction=In latitude=51.5 longitude=-0.12", sent[0]);
             Assert.Contains("appid=1.40 - ", sent[0]);
             Assert.Contains("wandID=WAND-0042 buttonID=42 direction=Out latitude=  longitude=  geotime=  ", sent[1]);
+
+            // An ID typed with a space keeps its identifier from one clocking to the next.
+            Run("type tbUnit  42", "tap btnClockIn");
+            string szUnique = LocationClock.App.m_szUnique;
+            Run("tap btnClockIn");
+            Assert.Equal(szUnique, LocationClock.App.m_szUnique);
+
+            // A reply that isn't OK (a server on 1.37's key) reports nothing but frees the buttons.
+            string szOut = "";
+            int port = s_server.Port;
+            WithServerStopped(() =>
+            {
+                GpsServer other = StartServer(port, "REPLACE_WITH_32_CHAR_SHARED_KEY_");
+                try { szOut = Run("tap btnClockIn"); }
+                finally { other.Stop(); }
+            });
+            Assert.DoesNotContain("Clocked In successfully", szOut);
+            Assert.DoesNotContain("(disabled)", szOut);
         }
 
         [Fact]

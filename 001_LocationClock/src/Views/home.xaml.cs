@@ -113,7 +113,7 @@ namespace LocationClock.Views
 
             // The old and new IDs are compared before m_szUnit is overwritten. Reversing these
             // steps would never detect a change of staff ID.
-            if (App.mp.m_szUnit != tbUnit.Text.Trim())
+            if (App.mp.m_szUnit != tbUnit.Text)
             {
                 App.mp.CreateUniqueIdentifier();
             }
@@ -122,18 +122,18 @@ namespace LocationClock.Views
         }
 
         /// <summary>
-        /// Only a reply that starts with "OK" re-enables the buttons and triggers reloading and
-        /// resending of stored failures. Shorter or other replies leave the buttons as they are.
+        /// Any reply re-enables the buttons; only a reply that starts with "OK" reports success and
+        /// triggers reloading and resending of stored failures.
         /// </summary>
         public bool HandleClock(string szIn)
         {
+            btnClockIn.IsEnabled = true;
+            btnClockOut.IsEnabled = true;
             if (szIn.Length >= 2)
             {
                 if (szIn.Substring(0, 2) == "OK")
                 {
                     lblMessage.Text += "Clocked " + m_dirn + " successfully\r\n";
-                    btnClockIn.IsEnabled = true;
-                    btnClockOut.IsEnabled = true;
                     App.mp.LoadFailData();
                     App.mp.SendFailData();
                 }
@@ -254,7 +254,7 @@ namespace LocationClock.Views
             lblMessage.Text = "";
             DateTime local = DateTime.Now;
 
-            if (App.mp.m_szUnit != tbUnit.Text.Trim())
+            if (App.mp.m_szUnit != tbUnit.Text)
             {
                 App.mp.CreateUniqueIdentifier();
             }

@@ -40,6 +40,7 @@ namespace LocationClock.Views
         public bool HandleFail()
         {
             DisplayAlert("Communications Problem", "Customer server not found", "Close");
+            tbID.IsEnabled = true;
             return true;
         }
         public bool HandleReturn(string szIn)

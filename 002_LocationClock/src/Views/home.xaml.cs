@@ -99,7 +99,7 @@ namespace LocationClock.Views
         private void Back_Tapped(object sender, EventArgs e)
         {
             Navigation.PopAsync();
-            if (App.mp.m_szUnit != tbUnit.Text.Trim())
+            if (App.mp.m_szUnit != tbUnit.Text)
             {
                 App.mp.CreateUniqueIdentifier();
             }
@@ -108,19 +108,18 @@ namespace LocationClock.Views
             Application.Current.Properties["Unit"] = tbUnit.Text;
         }
         /// <summary>
-        /// Only a reply starting with "OK" re-enables the buttons and replays any stored failed
-        /// sends. Any other reply, including one shorter than two characters, leaves the buttons
-        /// disabled.
+        /// Any reply re-enables the buttons; only a reply starting with "OK" reports success and
+        /// replays any stored failed sends.
         /// </summary>
         public bool HandleClock(string szIn)
         {
+            btnClockIn.IsEnabled = true;
+            btnClockOut.IsEnabled = true;
             if (szIn.Length >= 2)
             {
                 if (szIn.Substring(0, 2) == "OK")
                 {
                     lblMessage.Text += "Sent successfully\r\n";
-                    btnClockIn.IsEnabled = true;
-                    btnClockOut.IsEnabled = true;
                     // Stored failures are reloaded before they are resent so the queue matches
                     // what SaveFailData last wrote.
                     App.mp.LoadFailData();
@@ -344,10 +343,9 @@ namespace LocationClock.Views
             lblMessage.Text = "";
             DateTime rdnow = DateTime.Now;
             
-            // The comparison uses the trimmed text but the stored value is untrimmed, so an ID
-            // typed with surrounding spaces differs from its stored copy on every tap and creates
-            // a new identifier each time.
-            if (App.mp.m_szUnit != tbUnit.Text.Trim())
+            // The typed text is compared with the stored copy as it stands, so only a changed ID
+            // creates a new identifier.
+            if (App.mp.m_szUnit != tbUnit.Text)
             {
                 App.mp.CreateUniqueIdentifier();
             }

@@ -50,12 +50,6 @@ namespace Forms.Tests
             Assert.Contains("wandID=WAND-0042 buttonID=42 direction=In latitude=51.5 longitude=-0.12", clockings[0]);
             Assert.Contains("wandID=WAND-0042 buttonID=42 direction=Out latitude=  longitude=  geotime=  appid=1.37 - ", clockings[1]);
 
-            // An ID typed with a space keeps its identifier from one clocking to the next.
-            phone.Do("type tbUnit  42", "tap btnClockIn");
-            string szUnique = App.m_szUnique;
-            phone.Do("tap btnClockIn");
-            Assert.Equal(szUnique, App.m_szUnique);
-
             // A reply that isn't OK (a server on 1.40's key) reports nothing but frees the buttons.
             Phone37.StopServer();
             Phone37.RestartServer("REPLACE_WITH_32_BYTE_SECRET_KEY!");

@@ -38,12 +38,10 @@ namespace LocationClock.Views
             // read as Base64, and FromBase64String throws on malformed input.
             if (App.mp.m_szfrontimage.Length > 3)
             {
-                var s_data = App.mp.m_szfrontimage;
-                byte[] bytes = Convert.FromBase64String(s_data);
+                byte[] bytes = Convert.FromBase64String(App.mp.m_szfrontimage);
                 // The factory gives each read a fresh MemoryStream over the same bytes, because
                 // one stream could not be read again after the first use.
-                ImageSource imgSource = ImageSource.FromStream(() => new MemoryStream(bytes));
-                return imgSource;
+                return ImageSource.FromStream(() => new MemoryStream(bytes));
             }
             else return null;
         }
@@ -75,8 +73,8 @@ namespace LocationClock.Views
             }
 
             // LoadImage is called twice, so the Base64 string is decoded twice.
-            var bytes = LoadImage();
-            if (bytes != null)
+            var image = LoadImage();
+            if (image != null)
             {
                 img.Source = LoadImage();
                 img.IsVisible = true;
@@ -195,7 +193,7 @@ namespace LocationClock.Views
         /// </summary>
         private async void ScanResult(ZXing.Result result, int mode, string dirn)
         {
-            DateTime rdnow = DateTime.Now;
+            DateTime now = DateTime.Now;
 
             // The first digit becomes 1 when the fix comes from a mock provider, and the second
             // digit separates the primary URL from the fallback URL; for example, a mocked fix
@@ -209,49 +207,46 @@ namespace LocationClock.Views
                     lblMessage.Text += "Scanned Barcode: " + result.Text + "\r\n";
                     try
                     {
-                        var lin = new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
-                        Location apitylocation;
+                        var request = new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
                         // A Best-accuracy request waits up to 10 seconds; if it throws, the catch
                         // block still sends the scan, with blank location fields.
-                        Location verylocation = await Geolocation.GetLocationAsync(lin);
-                        apitylocation = verylocation;
-                        if (apitylocation != null)
+                        Location location = await Geolocation.GetLocationAsync(request);
+                        if (location != null)
                         {
-                            if (apitylocation.IsFromMockProvider)
+                            if (location.IsFromMockProvider)
                             {
                                 rotaid = "10";
                                 rotaidfail = "11";
                             }
-                            var thisDevicetime = apitylocation.Timestamp.DateTime;
                             // The geolocation timestamp is converted to local time so geotime uses
                             // the same clock as wandtime, which comes from DateTime.Now.
-                            var pctm = thisDevicetime.ToLocalTime();
+                            var geotime = location.Timestamp.DateTime.ToLocalTime();
 
-                            rdnow = DateTime.Now;
-                            lblMessage.Text += "Latitude: " + apitylocation.Latitude.ToString() + ", Longitude: " + apitylocation.Longitude.ToString() + "\r\n";
+                            now = DateTime.Now;
+                            lblMessage.Text += "Latitude: " + location.Latitude.ToString() + ", Longitude: " + location.Longitude.ToString() + "\r\n";
 
-                            var surly = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                            var url = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&wandID=" + App.Encrypt(result.Text) +
                                          @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                          @"&direction=" + App.Encrypt(dirn) +
-                                         @"&latitude=" + App.Encrypt(apitylocation.Latitude.ToString()) +
-                                         @"&longitude=" + App.Encrypt(apitylocation.Longitude.ToString()) +
-                                         @"&geotime=" + App.Encrypt(pctm.ToString("yyyy-MM-dd HH:mm:ss")) +
+                                         @"&latitude=" + App.Encrypt(location.Latitude.ToString()) +
+                                         @"&longitude=" + App.Encrypt(location.Longitude.ToString()) +
+                                         @"&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                          @"&rotaid=" + App.Encrypt(rotaid);
 
                             // The fallback URL matches the primary URL in every field except
                             // rotaid, so the server can tell which attempt delivered the record.
-                            var failurl = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                            var failurl = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&wandID=" + App.Encrypt(result.Text) +
                                          @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                          @"&direction=" + App.Encrypt(dirn) +
-                                         @"&latitude=" + App.Encrypt(apitylocation.Latitude.ToString()) +
-                                         @"&longitude=" + App.Encrypt(apitylocation.Longitude.ToString()) +
-                                         @"&geotime=" + App.Encrypt(pctm.ToString("yyyy-MM-dd HH:mm:ss")) +
+                                         @"&latitude=" + App.Encrypt(location.Latitude.ToString()) +
+                                         @"&longitude=" + App.Encrypt(location.Longitude.ToString()) +
+                                         @"&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                          @"&rotaid=" + App.Encrypt(rotaidfail);
-                            App.mp.CallServerFunctionRetry(surly, false, HandleClock, HandleClockFail, true, failurl);
+                            App.mp.CallServerFunctionRetry(url, false, HandleClock, HandleClockFail, true, failurl);
                         }
                         else
                         {
@@ -262,8 +257,8 @@ namespace LocationClock.Views
                     }
                     catch
                     {
-                        rdnow = DateTime.Now;
-                        string surly2 = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                        now = DateTime.Now;
+                        string url2 = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&wandID=" + App.Encrypt(result.Text) +
                                          @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                          @"&direction=" + App.Encrypt(dirn) +
@@ -272,7 +267,7 @@ namespace LocationClock.Views
                                          @"&geotime=" + App.Encrypt(" ") +
                                          @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                          @"&rotaid=" + App.Encrypt(rotaid);
-                        var failurl2 = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                        var failurl2 = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&wandID=" + App.Encrypt(result.Text) +
                                          @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                          @"&direction=" + App.Encrypt(dirn) +
@@ -281,7 +276,7 @@ namespace LocationClock.Views
                                          @"&geotime=" + App.Encrypt(" ") +
                                          @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                          @"&rotaid=" + App.Encrypt(rotaidfail);
-                        App.mp.CallServerFunctionRetry(surly2, false, HandleClock, HandleClockFail, true, failurl2);
+                        App.mp.CallServerFunctionRetry(url2, false, HandleClock, HandleClockFail, true, failurl2);
                     }
 
                 }
@@ -296,8 +291,8 @@ namespace LocationClock.Views
                 if (result != null)
                 {
                     lblMessage.Text += "Scanned Barcode: " + result.Text + "\r\n";
-                    rdnow = DateTime.Now;
-                    string surly = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                    now = DateTime.Now;
+                    string url = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&wandID=" + App.Encrypt(result.Text) +
                                          @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                          @"&direction=" + App.Encrypt(dirn) +
@@ -306,7 +301,7 @@ namespace LocationClock.Views
                                          @"&geotime=" + App.Encrypt(" ") +
                                          @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                          @"&rotaid=" + App.Encrypt(rotaid);
-                    var failurl = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                    var failurl = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                          @"&wandID=" + App.Encrypt(result.Text) +
                                          @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                          @"&direction=" + App.Encrypt(dirn) +
@@ -315,7 +310,7 @@ namespace LocationClock.Views
                                          @"&geotime=" + App.Encrypt(" ") +
                                          @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                          @"&rotaid=" + App.Encrypt(rotaidfail);
-                    App.mp.CallServerFunctionRetry(surly, false, HandleClock, HandleClockFail, true, failurl);
+                    App.mp.CallServerFunctionRetry(url, false, HandleClock, HandleClockFail, true, failurl);
                 }
                 else
                 {
@@ -341,7 +336,7 @@ namespace LocationClock.Views
                 return;
             }
             lblMessage.Text = "";
-            DateTime rdnow = DateTime.Now;
+            DateTime now = DateTime.Now;
             
             // The typed text is compared with the stored copy as it stands, so only a changed ID
             // creates a new identifier.
@@ -364,65 +359,58 @@ namespace LocationClock.Views
                 {
                     
                     ZXing.Mobile.MobileBarcodeScanner scanner = new ZXing.Mobile.MobileBarcodeScanner();
-                    ZXing.Result scannresult = null;
-                    
-                    scannresult = await scanner.Scan();
+                    ZXing.Result result = await scanner.Scan();
                     // ScanResult is async void, so this call returns before any sending finishes,
                     // and exceptions raised inside it are not caught by the surrounding try.
-                    ScanResult(scannresult, 1, dirn);
+                    ScanResult(result, 1, dirn);
                     return;
                 }
                 else if (App.mp.m_nMethod == 1)
                 {
                     ZXing.Mobile.MobileBarcodeScanner scanner = new ZXing.Mobile.MobileBarcodeScanner();
-                    ZXing.Result scannresult = null;
-
-                    scannresult = await scanner.Scan();
-                    ScanResult(scannresult, 2, dirn);
+                    ZXing.Result result = await scanner.Scan();
+                    ScanResult(result, 2, dirn);
                     return;
                 }
                 try
                 {
 
-                    var lin = new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
-                    Location apitylocation;
-                    Location verylocation = await Geolocation.GetLocationAsync(lin);
-                    apitylocation = verylocation;
+                    var request = new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
+                    Location location = await Geolocation.GetLocationAsync(request);
 
-                    if (apitylocation != null)
+                    if (location != null)
                     {
 
-                        if (apitylocation.IsFromMockProvider)
+                        if (location.IsFromMockProvider)
                         {
                             rotaid = "10";
                             rotaidfail = "11";
                         }
-                        var thisDevicetime = apitylocation.Timestamp.DateTime;
-                        var pctm = thisDevicetime.ToLocalTime();
+                        var geotime = location.Timestamp.DateTime.ToLocalTime();
 
-                        rdnow = DateTime.Now;
-                        lblMessage.Text += "Latitude: " + apitylocation.Latitude.ToString() + ", Longitude: " + apitylocation.Longitude.ToString() + "\r\n";
+                        now = DateTime.Now;
+                        lblMessage.Text += "Latitude: " + location.Latitude.ToString() + ", Longitude: " + location.Longitude.ToString() + "\r\n";
 
-                        var surly = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                        var url = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                      @"&wandID=" + App.Encrypt(" ") +
                                      @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                      @"&direction=" + App.Encrypt(dirn) +
-                                     @"&latitude=" + App.Encrypt(apitylocation.Latitude.ToString()) +
-                                     @"&longitude=" + App.Encrypt(apitylocation.Longitude.ToString()) +
-                                     @"&geotime=" + App.Encrypt(pctm.ToString("yyyy-MM-dd HH:mm:ss")) +
+                                     @"&latitude=" + App.Encrypt(location.Latitude.ToString()) +
+                                     @"&longitude=" + App.Encrypt(location.Longitude.ToString()) +
+                                     @"&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                                      @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                      @"&rotaid=" + App.Encrypt(rotaid);
 
-                        var failurl = @"MultiQRAndLocate?wandtime=" + App.Encrypt(rdnow.ToString("yyyy-MM-dd HH:mm:ss")) +
+                        var failurl = @"MultiQRAndLocate?wandtime=" + App.Encrypt(now.ToString("yyyy-MM-dd HH:mm:ss")) +
                                     @"&wandID=" + App.Encrypt(" ") +
                                     @"&buttonID=" + App.Encrypt(App.mp.m_szUnit) +
                                     @"&direction=" + App.Encrypt(dirn) +
-                                    @"&latitude=" + App.Encrypt(apitylocation.Latitude.ToString()) +
-                                    @"&longitude=" + App.Encrypt(apitylocation.Longitude.ToString()) +
-                                    @"&geotime=" + App.Encrypt(pctm.ToString("yyyy-MM-dd HH:mm:ss")) +
+                                    @"&latitude=" + App.Encrypt(location.Latitude.ToString()) +
+                                    @"&longitude=" + App.Encrypt(location.Longitude.ToString()) +
+                                    @"&geotime=" + App.Encrypt(geotime.ToString("yyyy-MM-dd HH:mm:ss")) +
                                     @"&appid=" + App.Encrypt(App.mp.m_szID + " - " + App.m_szUnique) +
                                     @"&rotaid=" + App.Encrypt(rotaidfail);
-                        App.mp.CallServerFunctionRetry(surly, false, HandleClock, HandleClockFail, true, failurl);
+                        App.mp.CallServerFunctionRetry(url, false, HandleClock, HandleClockFail, true, failurl);
 
                     }
                     else

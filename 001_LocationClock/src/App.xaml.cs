@@ -104,12 +104,12 @@ namespace LocationClock
                 m_szServiceVer = Preferences.Default.Get("Ver", "");
             if (Preferences.Default.ContainsKey("Areas"))
             {
-                String szAdult = Preferences.Default.Get("Areas", "");
+                String szAreas = Preferences.Default.Get("Areas", "");
                 int front = 0, end = 0;
-                while ((end = szAdult.IndexOf(";;;", front)) != -1)
+                while ((end = szAreas.IndexOf(";;;", front)) != -1)
                 {
-                    if (szAdult.Substring(front, end - front) != null && szAdult.Substring(front, end - front) != "")
-                        selectedAreas.Add(szAdult.Substring(front, end - front));
+                    if (szAreas.Substring(front, end - front) != null && szAreas.Substring(front, end - front) != "")
+                        selectedAreas.Add(szAreas.Substring(front, end - front));
                     front = end + 3;
                 }
             }
@@ -180,7 +180,7 @@ namespace LocationClock
             SaveFailData();
             if (fds.Count > 0)
             {
-                FailData fd = (FailData)fds[0];
+                FailData fd = fds[0];
                 CallServerFunctionRetry(fd.function, false, HandleClock, HandleClockFail, true, null);
             }
             return true;
@@ -195,7 +195,7 @@ namespace LocationClock
         {
             if (fds.Count > 0)
             {
-                FailData fd = (FailData)fds[0];
+                FailData fd = fds[0];
                 CallServerFunctionRetry(fd.function, false, HandleClock, HandleClockFail, true, null);
             }
             return true;
@@ -311,8 +311,7 @@ namespace LocationClock
                 int i;
                 for (i = 0; i < Data.Length; i++)
                 {
-                    uint uVal = Data[i];
-                    plainData[i] = (byte)uVal;
+                    plainData[i] = (byte)Data[i];
                 }
                 for (i = Data.Length; i < dataSize; i++) { plainData[i] = 0; }
                 string szKey = "REPLACE_WITH_32_BYTE_SECRET_KEY!";
@@ -338,8 +337,7 @@ namespace LocationClock
                 }
                 for (i = 0; i < encrypted.Length; i++)
                 {
-                    int v = encrypted[i];
-                    szOut += v.ToString("X2");
+                    szOut += encrypted[i].ToString("X2");
                 }
             }
             catch (Exception e)
@@ -430,8 +428,7 @@ namespace LocationClock
                 request.Method = "POST";
 
                 // Create POST data and convert it to a byte array.
-                string postData = szPostAddress;
-                byte[] bytes = StringToAscii(postData);
+                byte[] bytes = StringToAscii(szPostAddress);
                 System.IO.Stream os = null;
                 try
                 {

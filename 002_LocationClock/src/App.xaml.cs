@@ -229,15 +229,15 @@ namespace LocationClock
             current.MainPage = mainpage;
         }
 
-        private static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] stringToDecrypt, SymmetricAlgorithm algNameString,
+        private static byte[] decryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToDecrypt, SymmetricAlgorithm algorithm,
                     int keysize, byte[] ivBuffer)
         {
             byte[] decryptedBytes = null;
 
             try
             {
-                byte[] dataBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.CreateFromByteArray(stringToDecrypt);
-                PCLCrypto.ISymmetricKeyAlgorithmProvider objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString);
+                byte[] dataBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.CreateFromByteArray(bufferToDecrypt);
+                PCLCrypto.ISymmetricKeyAlgorithmProvider objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algorithm);
 
                 // symmetric key Creation  
                 PCLCrypto.ICryptographicKey objKey = objAlg.CreateSymmetricKey(derivedKeyBuffer);
@@ -296,15 +296,15 @@ namespace LocationClock
             }
             byte[] keyBytes = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(sharedSecret, System.Text.Encoding.UTF8);
             byte[] ivBuffer = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", System.Text.Encoding.UTF8);
-            byte[] cipherBytes = decryptDataBuffer(keyBytes, byData, algorithmName, keyBytes.Length, ivBuffer);
-            if (cipherBytes == null)
+            byte[] plainBytes = decryptDataBuffer(keyBytes, byData, algorithmName, keyBytes.Length, ivBuffer);
+            if (plainBytes == null)
             {
                 return "";
             }
-            return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(System.Text.Encoding.UTF8, cipherBytes);
+            return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(System.Text.Encoding.UTF8, plainBytes);
         }
 
-        private static byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, SymmetricAlgorithm algNameString,
+        private static byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, SymmetricAlgorithm algorithm,
                                     int keysize, byte[] ivBuffer)
         {
             byte[] encryptedBytes = null;  // encrypted buffer  
@@ -312,7 +312,7 @@ namespace LocationClock
             try
             {
                 // initialize AES encryption  
-                PCLCrypto.ISymmetricKeyAlgorithmProvider objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algNameString);
+                PCLCrypto.ISymmetricKeyAlgorithmProvider objAlg = WinRTCrypto.SymmetricKeyAlgorithmProvider.OpenAlgorithm(algorithm);
 
                 // symmetric key Creation  
                 PCLCrypto.ICryptographicKey objKey = objAlg.CreateSymmetricKey(derivedKeyBuffer);
@@ -344,12 +344,11 @@ namespace LocationClock
 
                 for (i = 0; i < Data.Length; i++)
                 {
-                    uint b = (uint)Data[i];
-                    data[i] = (byte)b;
+                    data[i] = (byte)Data[i];
                 }
                 for (i = Data.Length; i < len; i++)
                 {
-                    data[i] = (byte)0;
+                    data[i] = 0;
                 }
                 var algorithmName = SymmetricAlgorithm.AesEcb;
                 string sharedSecret = "REPLACE_WITH_32_CHAR_SHARED_KEY_";
